@@ -1,0 +1,6 @@
+namespace Common.Connection.Exceptions
+{
+	public class ProxyAuthenticationFailedException : ProxyConnectionFailedExceptionBase
+	{
+	}
+}

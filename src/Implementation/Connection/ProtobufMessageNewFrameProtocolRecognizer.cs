@@ -1,0 +1,53 @@
+using System.IO;
+
+using Common.Connection.Connection.Network;
+
+using Core.Framework.Extension.Base128;
+
+namespace Common.Connection.Implementation.Connection
+{
+    /// <summary>
+    /// A frame is a varint header length, then that many bytes. Those bytes start with a varint
+    /// data length.
+    /// </summary>
+    internal class ProtobufMessageNewFrameProtocolRecognizer : IIncomingMessageRecognizer
+    {
+        public bool TryReadMessage(MemoryStream stream, int start, int end, out int messageLength)
+        {
+            messageLength = 0;
+            int available = end - start;
+          
+            stream.Seek(start, SeekOrigin.Begin);
+            // An incomplete varint means more bytes are needed, so the method returns false
+            // without throwing.
+            if (!stream.TryReadVarInt(out int calculatedHeaderLength))
+            {
+                return false;
+            }
+
+            if (calculatedHeaderLength < 0)
+            {
+                throw new InvalidDataException($"Invalid message length: {calculatedHeaderLength}");
+            }
+           
+            int currentHeaderLength = (int)(stream.Position - start);
+
+            // The data length varint must be fully present before the frame is accepted, though
+            // its value is not used.
+            if (!stream.TryReadVarInt(out int calculatedDataLength))
+            {
+                return false;
+            }
+
+            if (calculatedHeaderLength > available - currentHeaderLength)
+            {
+                return false;
+            }
+
+            // The full frame is the header varint plus the counted bytes. For example, a 1-byte
+            // varint of 10 gives a frame of 11 bytes.
+            messageLength = currentHeaderLength + calculatedHeaderLength;
+            return true;
+        }
+    }
+}
