@@ -1,6 +1,6 @@
 namespace Common.Connection
 {
-    using Connection.Connection.PipelineManagement;
+    using Connection.PipelineManagement;
 
     using Core.Container.Build;
     using Core.Container.Modules;

@@ -1,0 +1,7 @@
+namespace Common.Connection.Connection.Channel
+{
+    public interface INetworkChannel
+    {
+        void HandleOutboundStream(IOutboundPipelineMessage message);
+    }
+}

@@ -1,0 +1,9 @@
+namespace Common.Connection.Connection.Channel.Messages
+{
+    /// <summary>
+    /// Asks the channel to connect to the end point and authenticate over TLS.
+    /// </summary>
+    public record ConnectToEndPointMessage(ConnectionEndPoint EndPoint) : IOutboundPipelineMessage
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace Common.Connection.Connection.Channel.Messages
+{
+    /// <summary>
+    /// The connection is closed.
+    /// </summary>
+    public record DisconnectedMessage : IInboundPipelineMessage
+    {
+    }
+}

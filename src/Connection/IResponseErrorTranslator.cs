@@ -1,0 +1,9 @@
+using Common.Domain.Connection;
+
+namespace Common.Connection.Connection
+{
+    public interface IResponseErrorTranslator
+    {
+        Error Translate(OperationResultArgs operationResultArgs);
+    }
+}

@@ -1,0 +1,7 @@
+namespace Common.Connection.Connection
+{
+    public interface IWebProxyWrapper
+    {
+        object WebProxy { get; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Common.Connection.Connection.Network
+{
+    public interface IConnectionBufferFactory
+    {
+        IConnectionBuffer CreateConnectionBufferForNewFrameProtocol();
+    }
+}

@@ -1,0 +1,6 @@
+namespace Common.Connection.Connection.PipelineFactories
+{
+    public interface IServerProxyAdvancedLatencyMeasurePipelineFactory : IPipelineFactory
+    {
+    }
+}

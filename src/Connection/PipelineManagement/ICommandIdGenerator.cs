@@ -1,0 +1,7 @@
+namespace Common.Connection.Connection.PipelineManagement
+{
+    public interface ICommandIdGenerator
+    {
+        string GetNext();
+    }
+}

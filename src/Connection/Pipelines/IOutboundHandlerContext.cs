@@ -1,0 +1,6 @@
+namespace Common.Connection.Connection.Pipelines
+{
+    public interface IOutboundHandlerContext : IPipelineHandlerContext
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace Common.Connection.Connection.Requests
+{
+    public class PingRequest : IPingRequest
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace Common.Connection.Connection.Services
+{
+    public interface IBufferPoolService
+    {
+        IBuffer Rent(int length);
+    }
+}

@@ -1,0 +1,11 @@
+namespace Common.Connection.Connection.Services
+{
+    public interface IHeartbeatService
+    {
+        bool IsStarted { get; }
+
+        void Start();
+
+        void Stop();
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace Common.Connection.Connection.Services
+{
+    public interface ISocketBytesReceivedEventSource
+    {
+        event Action BytesReceived;
+
+        void RaiseInMainThread();
+    }
+}

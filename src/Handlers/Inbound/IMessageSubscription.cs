@@ -1,0 +1,9 @@
+using System;
+
+namespace Common.Connection.Handlers.Inbound
+{
+    public interface IMessageSubscription<out T>
+    {
+        event Action<T> Received;
+    }
+}

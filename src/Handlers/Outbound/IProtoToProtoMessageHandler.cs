@@ -1,0 +1,8 @@
+using Common.Connection.Connection.Pipelines;
+
+namespace Common.Connection.Handlers.Outbound
+{
+    public interface IProtoToProtoMessageHandler : IOutboundHandler
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace Common.Connection.Http
+{
+    public interface IHttpResponseSplitter
+    {
+        (string header, string body) Split(string htmlResponse);
+    }
+}

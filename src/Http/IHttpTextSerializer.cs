@@ -1,0 +1,9 @@
+namespace Common.Connection.Http
+{
+    public interface IHttpTextSerializer
+    {
+        byte[] Serialize(string message);
+
+        string Deserialize(byte[] message);
+    }
+}

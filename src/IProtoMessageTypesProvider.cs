@@ -1,0 +1,7 @@
+namespace Common.Connection
+{
+    public interface IProtoMessageTypesProvider
+    {
+        ProtobufTypesMapping GetMapping();
+    }
+}

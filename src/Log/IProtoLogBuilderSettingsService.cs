@@ -1,0 +1,6 @@
+namespace Common.Connection.Log
+{
+    public interface IProtoLogBuilderSettingsService
+    {
+    }
+}

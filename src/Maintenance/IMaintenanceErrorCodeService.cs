@@ -1,0 +1,7 @@
+namespace Common.Connection.Maintenance
+{
+    public interface IMaintenanceErrorCodeService
+    {
+        bool IsMaintenanceErrorCode(string errorCode);
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace Common.Connection.Maintenance
+{
+    public interface IMaintenanceModeExitEventSource
+    {
+        event Action MaintenanceExitRequired;
+
+        void RaiseExit();
+    }
+}

@@ -1,0 +1,44 @@
+// Stand-in for the outside Core.Container assembly: the export attribute the library's classes carry.
+using System;
+
+namespace Core.Container.Attributes
+{
+    /// <summary>
+    /// How many instances a container makes of an exported class; GeneratedAssemblyModule turns
+    /// each kind into a lifetime.
+    /// </summary>
+    public enum InstanceKind
+    {
+        Singleton,
+        OnePerComposition,
+        Scoped,
+        Instance,
+        Create,
+        Transient,
+        TransientSingleton,
+        Contextual,
+        InstancePerConnection
+    }
+
+    [AttributeUsage(AttributeTargets.Class)]
+    public sealed class ExportAttribute : Attribute
+    {
+        public ExportAttribute(params Type[] serviceTypes) : this(InstanceKind.Singleton, serviceTypes)
+        {
+        }
+
+        public ExportAttribute(Type serviceType, InstanceKind instanceKind) : this(instanceKind, serviceType)
+        {
+        }
+
+        public ExportAttribute(InstanceKind instanceKind, params Type[] serviceTypes)
+        {
+            InstanceKind = instanceKind;
+            ServiceTypes = serviceTypes;
+        }
+
+        public InstanceKind InstanceKind { get; }
+
+        public Type[] ServiceTypes { get; }
+    }
+}
