@@ -1,5 +1,7 @@
 using System.CodeDom.Compiler;
 
+using Common.Connection.Connection.Channel;
+using Common.Connection.Connection.Factories;
 using Common.Connection.Connection.Network;
 using Common.Connection.Connection.PipelineFactories;
 using Common.Connection.Connection.PipelineManagement;
@@ -74,6 +76,8 @@ namespace Common.Connection
             builder.RegisterSingleInstance<ProtoTickBarTranslator, IProtoTickBarTranslator>();
             builder.RegisterSingleInstance<ProtoRangeBarTranslator, IProtoRangeBarTranslator>();
             builder.RegisterSingleInstance<ProtoMessageSerializer, IProtoMessageSerializer>();
+            builder.RegisterSingleInstance<SocketFactory, ISocketFactory>();
+            builder.RegisterSingleInstance<NetworkChannelFactory, INetworkChannelFactory>();
         }
     }
 }

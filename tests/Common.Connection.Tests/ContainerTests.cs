@@ -1,3 +1,5 @@
+using Common.Connection.Connection.PipelineFactories;
+using Common.Connection.Connection.PipelineManagement;
 using Common.Connection.Connection.ServerRequests;
 using Common.Connection.Connection.Services;
 using Common.Connection.Handlers;
@@ -21,6 +23,10 @@ namespace Common.Connection.Tests
         {
             using var container = Build();
 
+            var managers = container.Resolve<IPipelineManagerFactory<ICIdPipelineFactory, IPipelineManager>>();
+            Assert.NotSame(managers.Create("first"), managers.Create("second"));
+            Assert.NotNull(container.Resolve<ICIdProxyLatencyMeasurePipelineFactory>());
+            Assert.NotNull(container.Resolve<IServerProxyAdvancedLatencyMeasurePipelineFactory>());
             Assert.NotNull(container.Resolve<IConnectionPipelineHandlerFactory>());
             Assert.NotNull(container.Resolve<IServerRequestFactory>());
             Assert.NotNull(container.Resolve<ICriticalRequestsDetector>());
