@@ -118,7 +118,7 @@ namespace ProxyServer
             }
             catch (Exception exception)
             {
-                Console.Error.WriteLine($"Connection {id} from {remote} failed: {exception.Message}");
+                Console.Error.WriteLine($"Connection {id} from {remote} ended: {exception.Message}");
             }
         }
 
