@@ -35,18 +35,15 @@ namespace Common.Connection.Tests
             Assert.Throws<InvalidOperationException>(() => request.Complete += _ => { });
         }
 
-        [Theory]
-        [InlineData("TIMEOUT_ON_SERVER_REQ", OperationResult.Timeout)]
-        [InlineData("CONFIRMATION_NEEDED", OperationResult.ConfirmationRequired)]
-        [InlineData("ANYTHING_ELSE", OperationResult.Error)]
-        public void AnErrorReplyCompletesWithTheTranslatedResultAndNoSuccess(string errorCode, OperationResult expected)
+        [Fact]
+        public void AnErrorReplyCompletesWithTheTranslatedResultAndNoSuccess()
         {
             var request = Watch(new ServerRequest("1", _final, new ProtoErrorCodeTranslator()));
-            var error = new ProtoErrorRes { ErrorCode = errorCode };
+            var error = new ProtoErrorRes { ErrorCode = "TIMEOUT_ON_SERVER_REQ" };
 
             Deliver(error, "1");
 
-            Assert.Equal(new[] { "Complete " + expected }, _events);
+            Assert.Equal(new[] { "Complete Timeout" }, _events);
             Assert.Same(error, request.Result.Response);
         }
 

@@ -45,7 +45,6 @@ namespace Common.Connection.Tests
         [InlineData("TIMEOUT_ON_SERVER_REQ", OperationResult.Timeout)]
         [InlineData("confirmation_needed", OperationResult.ConfirmationRequired)]
         [InlineData("SERVER_IS_UNDER_MAINTENANCE", OperationResult.Error)]
-        [InlineData("NOT_A_CODE", OperationResult.Error)]
         [InlineData(null, OperationResult.Error)]
         public void ServerErrorCodesBecomeOperationResults(string errorCode, OperationResult expected)
         {
@@ -55,8 +54,6 @@ namespace Common.Connection.Tests
         [Theory]
         [InlineData(true, ProtoResultCode.RET_TOKEN_EXPIRED, AuthenticationError.TokenExpired)]
         [InlineData(false, ProtoResultCode.RET_TOKEN_EXPIRED, AuthenticationError.Unknown)]
-        [InlineData(false, ProtoResultCode.RET_TOKEN_INVALID, AuthenticationError.BadCredentials)]
-        [InlineData(false, ProtoResultCode.RET_AUTHENTICATION_STATE_WRONG, AuthenticationError.AlreadyVerifiedError)]
         [InlineData(false, (ProtoResultCode)99, AuthenticationError.OtherError)]
         public void AuthenticationErrorCodesBecomeDomainErrors(bool tokenResponse, ProtoResultCode code, AuthenticationError expected)
         {

@@ -20,6 +20,10 @@ namespace Core.Container.Attributes
         InstancePerConnection
     }
 
+    /// <summary>
+    /// Names the services a class is registered as, and how many instances it gets; with no kind,
+    /// one per container. GeneratedAssemblyModule holds the registrations it stands for.
+    /// </summary>
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class ExportAttribute : Attribute
     {
@@ -33,12 +37,6 @@ namespace Core.Container.Attributes
 
         public ExportAttribute(InstanceKind instanceKind, params Type[] serviceTypes)
         {
-            InstanceKind = instanceKind;
-            ServiceTypes = serviceTypes;
         }
-
-        public InstanceKind InstanceKind { get; }
-
-        public Type[] ServiceTypes { get; }
     }
 }

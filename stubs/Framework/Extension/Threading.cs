@@ -9,18 +9,12 @@ using Core.Framework.Extension.Threading.Asserts;
 
 namespace Core.Framework.Extension.Cancellation
 {
+    /// <summary>
+    /// The library passes only None, a token that is never cancelled.
+    /// </summary>
     public readonly struct PublicCancellationToken
     {
-        private readonly CancellationToken _token;
-
-        public PublicCancellationToken(CancellationToken token)
-        {
-            _token = token;
-        }
-
         public static PublicCancellationToken None => default;
-
-        public bool IsCancellationRequested => _token.IsCancellationRequested;
     }
 }
 
@@ -52,11 +46,7 @@ namespace Core.Framework.Extension.Threading
 
         public void ExecuteAsync(Action action, DispatcherPriority priority, PublicCancellationToken cancellationToken)
         {
-            _queue.Add(() =>
-            {
-                if (!cancellationToken.IsCancellationRequested)
-                    action();
-            });
+            _queue.Add(action);
         }
 
         private static Thread StartMainThread()
