@@ -32,8 +32,8 @@ namespace Common.Connection
     {
         /// <summary>
         /// One registration per [Export] class. Singleton, OnePerComposition and an export with no
-        /// kind give one instance per container, Scoped one per lifetime scope, and every other kind
-        /// a new instance each time.
+        /// kind give one instance per container, and every other kind a new instance each time;
+        /// Scoped too, as the container opens no scope.
         /// </summary>
         public void RegisterServices(IContainerBuilder builder)
         {
@@ -47,7 +47,7 @@ namespace Common.Connection
             builder.RegisterInstancePerDependency<ProtoToProtoMessageHandler, IProtoToProtoMessageHandler>();
             builder.RegisterSingleInstance<AdvancedLatencyInfoHttpRequestGenerator, IAdvancedLatencyInfoHttpRequestGenerator>();
             builder.RegisterInstancePerDependency<SentMessageLogHandler, ISentMessageLogHandler>().As(typeof(IOutboundHandler));
-            builder.RegisterInstancePerLifetimeScope<AdvancedLatencyInboundRequestHandler, IAdvancedLatencyInboundRequestHandler>();
+            builder.RegisterInstancePerDependency<AdvancedLatencyInboundRequestHandler, IAdvancedLatencyInboundRequestHandler>();
             builder.RegisterSingleInstance<CIdUpgradeToProtobufHandshakeGenerator, ICIdUpgradeToProtobufHandshakeGenerator>();
             builder.RegisterSingleInstance<ServerUpgradeToProtobufHandshakeGenerator, IServerUpgradeToProtobufHandshakeGenerator>()
                    .As(typeof(IUpgradeToProtobufHandshakeGenerator));

@@ -112,18 +112,18 @@ namespace Common.Connection.Tests
         {
             using var container = ContainerTests.Build();
             var manager = await ConnectAsync<ICIdPipelineFactory>(container, _fixture.Server);
-            var dropped = new TaskCompletionSource<DisconnectReason>(TaskCreationOptions.RunContinuationsAsynchronously);
+            var dropped = new TaskCompletionSource<(DisconnectReason, ConnectionState)>(TaskCreationOptions.RunContinuationsAsynchronously);
 
             var unanswered = await OnMain(() =>
             {
-                manager.Disconnected += reason => dropped.TrySetResult(reason);
+                manager.Disconnected += reason => dropped.TrySetResult((reason, manager.State));
                 var request = Completion(manager.SendRequest(new object()));
                 // One frame whose payload type is not the envelope's: the server closes the connection.
                 manager.SendMessage(new SendBytesMessage(new PlainBuffer(new byte[] { 1, 7 })));
                 return request;
             });
 
-            Assert.Equal(DisconnectReason.UnplannedDrop, await dropped.Task.WaitAsync(WaitLimit));
+            Assert.Equal((DisconnectReason.UnplannedDrop, ConnectionState.Disconnected), await dropped.Task.WaitAsync(WaitLimit));
             Assert.Equal(OperationResult.ConnectionError, (await unanswered).Result.OperationResult);
             await OnMain(() => manager.Disconnect(DisconnectReason.UserRequest));
         }

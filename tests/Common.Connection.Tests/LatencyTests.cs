@@ -71,6 +71,10 @@ namespace Common.Connection.Tests
 
             var connections = JsonDocument.Parse(body).RootElement.EnumerateArray();
             Assert.Contains("uproxy-v1", connections.Select(connection => connection.GetProperty("ProxyProtocol").GetString()));
+            var handlers = container.Resolve<IFactory<ILogger, IAdvancedLatencyInboundRequestHandler>>();
+            Assert.NotSame(handlers.Create(LoggerFactory.GetClassLogger("first")), handlers.Create(LoggerFactory.GetClassLogger("second")));
+            var generator = container.Resolve<IAdvancedLatencyInfoHttpRequestGenerator>();
+            Assert.Contains("\r\nHost: [2001:db8::1]:443\r\n", generator.GenerateHttpRequest("2001:db8::1", 443));
         }
 
         /// <summary>

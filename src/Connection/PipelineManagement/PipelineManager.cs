@@ -190,11 +190,9 @@ public class PipelineManager : IPipelineManager
         Connected.Raise(connectedMessage.RemoteEndPoint);
     }
 
-    /// <summary>
-    /// The state is left unchanged here, so it stays at its last value until Disconnect is called.
-    /// </summary>
     private void OnDisconnectedMessage(DisconnectedMessage disconnectedMessage)
     {
+        State = ConnectionState.Disconnected;
         Disconnected.Raise(DisconnectReason.UnplannedDrop);
     }
 }

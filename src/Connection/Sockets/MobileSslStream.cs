@@ -58,7 +58,7 @@ namespace Common.Connection.Connection.Sockets
 				if (!NetworkErrorHandler.TryHandleObjectDisposedException(exception, "AuthenticateAsClient error occurred", _logger))
 				{
 					_logger.Warn(exception, "AuthenticateAsClient error occured. "
-					                        + $"Timeout elapsed: " + (isAuthenticated ? "false" : $"{_authenticateTimeoutInMilliSeconds} sec elapsed") + ". "
+					                        + $"Timeout elapsed: " + (isAuthenticated ? "false" : $"{_authenticateTimeoutInMilliSeconds} ms elapsed") + ". "
 					                        + $"Total elapsed milliseconds until error: {_stopwatch.ElapsedMilliseconds} ms.");
 					NetworkErrorHandler.Handle(exception, "AuthenticateAsClient error occurred", _logger);
 				}
@@ -66,7 +66,7 @@ namespace Common.Connection.Connection.Sockets
 			if (!isAuthenticated)
 			{
 				_cancellationTokenSource.Cancel();
-				throw new TimeoutException($"AuthenticateAsClient failed. Timeout {_authenticateTimeoutInMilliSeconds} sec has expired");
+				throw new TimeoutException($"AuthenticateAsClient failed. Timeout {_authenticateTimeoutInMilliSeconds} ms has expired");
 			}
 			_stopwatch.Stop();
 		}

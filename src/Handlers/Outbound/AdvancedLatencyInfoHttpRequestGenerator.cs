@@ -11,6 +11,8 @@ namespace Common.Connection.Handlers.Outbound
 
     public string GenerateHttpRequest(string host, int port)
     {
+      if(host.Contains(":"))
+        host = "[" + host + "]";
       var stringBuilder = new StringBuilder();
       // This path duplicates RelativeUrl; change both together.
       stringBuilder.Append("GET /connections HTTP/1.1\r\n");

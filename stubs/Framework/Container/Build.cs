@@ -10,8 +10,6 @@ namespace Core.Container.Build
     {
         IRegistration RegisterSingleInstance<TImplementation, TService>() where TImplementation : TService;
 
-        IRegistration RegisterInstancePerLifetimeScope<TImplementation, TService>() where TImplementation : TService;
-
         IRegistration RegisterInstancePerDependency<TImplementation, TService>() where TImplementation : TService;
 
         IRegistration RegisterSingleInstanceGeneric(Type implementationType);
@@ -41,11 +39,6 @@ namespace Core.Container.Build
         public IRegistration RegisterSingleInstance<TImplementation, TService>() where TImplementation : TService
         {
             return Register<TImplementation, TService>().SingleInstance();
-        }
-
-        public IRegistration RegisterInstancePerLifetimeScope<TImplementation, TService>() where TImplementation : TService
-        {
-            return Register<TImplementation, TService>().InstancePerLifetimeScope();
         }
 
         public IRegistration RegisterInstancePerDependency<TImplementation, TService>() where TImplementation : TService
@@ -96,12 +89,6 @@ namespace Core.Container.Build
             public Registration<TLimit, TActivatorData, TStyle> SingleInstance()
             {
                 _registration.SingleInstance();
-                return this;
-            }
-
-            public Registration<TLimit, TActivatorData, TStyle> InstancePerLifetimeScope()
-            {
-                _registration.InstancePerLifetimeScope();
                 return this;
             }
 
