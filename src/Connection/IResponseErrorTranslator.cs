@@ -2,8 +2,8 @@ using Common.Domain.Connection;
 
 namespace Common.Connection.Connection
 {
-    public interface IResponseErrorTranslator
-    {
-        Error Translate(OperationResultArgs operationResultArgs);
-    }
+	public interface IResponseErrorTranslator
+	{
+		Error Translate(OperationResultArgs operationResultArgs);
+	}
 }

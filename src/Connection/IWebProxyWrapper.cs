@@ -1,7 +1,7 @@
 namespace Common.Connection.Connection
 {
-    public interface IWebProxyWrapper
-    {
-        object WebProxy { get; }
-    }
+	public interface IWebProxyWrapper
+	{
+		object WebProxy { get; }
+	}
 }

@@ -1,6 +1,5 @@
-namespace Common.Connection.Connection.PipelineFactories
+namespace Common.Connection.Connection.PipelineFactories;
+
+public interface ICIdProxyLatencyMeasurePipelineFactory : IPipelineFactory
 {
-    public interface ICIdProxyLatencyMeasurePipelineFactory : IPipelineFactory
-    {
-    }
 }

@@ -1,10 +1,9 @@
 using Common.Connection.Connection.Pipelines;
 using Core.Framework.Extension.Application.Instrumentation.Log;
 
-namespace Common.Connection.Connection.PipelineFactories
+namespace Common.Connection.Connection.PipelineFactories;
+
+public interface IPipelineFactory
 {
-    public interface IPipelineFactory
-    {
-        IPipeline Create(IInboundHandler finalHandler, LoggerFactory loggerFactory);
-    }
+    IPipeline Create(IInboundHandler finalHandler, LoggerFactory loggerFactory);
 }

@@ -1,6 +1,5 @@
-namespace Common.Connection.Connection.PipelineFactories
+namespace Common.Connection.Connection.PipelineFactories;
+
+public interface IServerProxyAdvancedLatencyMeasurePipelineFactory : IPipelineFactory
 {
-    public interface IServerProxyAdvancedLatencyMeasurePipelineFactory : IPipelineFactory
-    {
-    }
 }

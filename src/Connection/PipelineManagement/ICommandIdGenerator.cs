@@ -1,7 +1,6 @@
-namespace Common.Connection.Connection.PipelineManagement
+namespace Common.Connection.Connection.PipelineManagement;
+
+public interface ICommandIdGenerator
 {
-    public interface ICommandIdGenerator
-    {
-        string GetNext();
-    }
+    string GetNext();
 }

@@ -1,7 +1,6 @@
-namespace Common.Connection.Connection.PipelineManagement
+namespace Common.Connection.Connection.PipelineManagement;
+
+public interface IPipelineManagerFactory<TPipelineFactory, out TPipelineManager>
 {
-    public interface IPipelineManagerFactory<TPipelineFactory, out TPipelineManager>
-    {
-        TPipelineManager Create(string connectionName);
-    }
+    TPipelineManager Create(string connectionName);
 }

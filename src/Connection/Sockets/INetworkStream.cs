@@ -3,8 +3,8 @@ using System.IO;
 
 namespace Common.Connection.Connection.Sockets
 {
-    public interface INetworkStream : IDisposable
-    {
-        Stream GetStream();
-    }
+	public interface INetworkStream : IDisposable
+	{
+		Stream GetStream();
+	}
 }

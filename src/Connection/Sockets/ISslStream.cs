@@ -4,12 +4,12 @@ using System.Threading.Tasks;
 
 namespace Common.Connection.Connection.Sockets
 {
-    public interface ISslStream : IDisposable
-    {
-        void AuthenticateAsClient();
+	public interface ISslStream : IDisposable
+	{
+		void AuthenticateAsClient();
 
-        Task<int> ReadAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken);
+		Task<int> ReadAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken);
 
-        Task WriteAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken);
-    }
+		Task WriteAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken);
+	}
 }

@@ -2,7 +2,7 @@ using Common.Connection.Connection.Pipelines;
 
 namespace Common.Connection.Handlers.Inbound
 {
-    public interface IBytesToProtoOrProtoMessageHandler : IInboundHandler
-    {
-    }
+  public interface IBytesToProtoOrProtoMessageHandler : IInboundHandler
+  {
+  }
 }

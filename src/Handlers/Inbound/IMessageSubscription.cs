@@ -2,8 +2,8 @@ using System;
 
 namespace Common.Connection.Handlers.Inbound
 {
-    public interface IMessageSubscription<out T>
-    {
-        event Action<T> Received;
-    }
+  public interface IMessageSubscription<out T>
+  {
+    event Action<T> Received;
+  }
 }

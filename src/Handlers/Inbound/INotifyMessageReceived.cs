@@ -3,8 +3,8 @@ using Common.Connection.Connection.Channel;
 
 namespace Common.Connection.Handlers.Inbound
 {
-    public interface INotifyMessageReceived
-    {
-        event Action<IInboundPipelineMessage> MessageReceived;
-    }
+  public interface INotifyMessageReceived
+  {
+    event Action<IInboundPipelineMessage> MessageReceived;
+  }
 }

@@ -1,9 +1,9 @@
 namespace Common.Connection.Handlers.Outbound
 {
-    public interface IAdvancedLatencyInfoHttpRequestGenerator
-    {
-        string GenerateHttpRequest(string host, int port);
+  public interface IAdvancedLatencyInfoHttpRequestGenerator
+  {
+    string GenerateHttpRequest(string host, int port);
 
-        string GenerateUrl(string scheme, string host, int port);
-    }
+    string GenerateUrl(string scheme, string host, int port);
+  }
 }

@@ -2,7 +2,7 @@ using Common.Connection.Connection.Pipelines;
 
 namespace Common.Connection.Handlers.Outbound
 {
-    public interface IProtoMessageToBytesHandler : IOutboundHandler
-    {
-    }
+  public interface IProtoMessageToBytesHandler : IOutboundHandler
+  {
+  }
 }

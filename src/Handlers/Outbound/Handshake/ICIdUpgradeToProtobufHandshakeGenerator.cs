@@ -1,6 +1,6 @@
 namespace Common.Connection.Handlers.Outbound.Handshake
 {
-    public interface ICIdUpgradeToProtobufHandshakeGenerator : IUpgradeToProtobufHandshakeGenerator
-    {
-    }
+  public interface ICIdUpgradeToProtobufHandshakeGenerator : IUpgradeToProtobufHandshakeGenerator
+  {
+  }
 }

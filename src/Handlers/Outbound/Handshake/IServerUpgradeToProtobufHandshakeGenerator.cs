@@ -1,6 +1,6 @@
 namespace Common.Connection.Handlers.Outbound.Handshake
 {
-    public interface IServerUpgradeToProtobufHandshakeGenerator : IUpgradeToProtobufHandshakeGenerator
-    {
-    }
+  public interface IServerUpgradeToProtobufHandshakeGenerator : IUpgradeToProtobufHandshakeGenerator
+  {
+  }
 }

@@ -1,6 +1,6 @@
 namespace Common.Connection.Handlers.Outbound.Handshake
 {
-    public interface IUProxyHubV1UpgradeToProtobufHandshakeGenerator : IUpgradeToProtobufHandshakeGenerator
-    {
-    }
+  public interface IUProxyHubV1UpgradeToProtobufHandshakeGenerator : IUpgradeToProtobufHandshakeGenerator
+  {
+  }
 }

@@ -1,7 +1,7 @@
 namespace Common.Connection.Handlers.Outbound.Handshake
 {
-    public interface IUpgradeToProtobufHandshakeGenerator
-    {
-        string GenerateHandshake(string uri);
-    }
+  public interface IUpgradeToProtobufHandshakeGenerator
+  {
+    string GenerateHandshake(string uri);
+  }
 }

@@ -2,7 +2,7 @@ using Common.Connection.Connection.Pipelines;
 
 namespace Common.Connection.Handlers.Outbound.Handshake
 {
-    public interface IUpgradeToProtobufHandshakeHandler : IInboundHandler
-    {
-    }
+  public interface IUpgradeToProtobufHandshakeHandler : IInboundHandler
+  {
+  }
 }
