@@ -17,6 +17,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Core.Connection.Protobuf.Common;
 using Core.Connection.Protobuf.Server.Common;
+using Core.Framework.Extension.Base128;
 using ProtoBuf;
 
 namespace ProxyServer
@@ -142,8 +143,8 @@ namespace ProxyServer
                 reply = new ProtoErrorRes { ErrorCode = UnsupportedRequestErrorCode, Description = $"Payload type {message.PayloadType} is not served" };
 
             var envelope = new ProtoMessage { PayloadType = reply.PayloadType, Payload = Serialize(reply), ClientMsgId = message.ClientMsgId };
-            var body = Varint(ProtoMessage.OwnPayloadType).Concat(Serialize(envelope)).ToArray();
-            await stream.WriteAsync(Varint((uint)body.Length).Concat(body).ToArray());
+            var body = Base128Helper.GetVariantBytes((int)ProtoMessage.OwnPayloadType).Concat(Serialize(envelope)).ToArray();
+            await stream.WriteAsync(Base128Helper.GetVariantBytes(body.Length).Concat(body).ToArray());
         }
 
         private async Task WriteConnectionsAsync(SslStream stream)
@@ -208,13 +209,6 @@ namespace ProxyServer
             }
 
             throw new InvalidDataException("A varint is longer than five bytes");
-        }
-
-        private static IEnumerable<byte> Varint(uint value)
-        {
-            for (; value >= 0x80; value >>= 7)
-                yield return (byte)(value | 0x80);
-            yield return (byte)value;
         }
 
         private static byte[] Serialize(object value)
