@@ -165,9 +165,9 @@ namespace Common.Connection.Handlers
                         // Cancels every queued non-final send so nothing runs after a failure.
                         // Only a PipelineFailureMessage is sent on.
                         _cancellationTokenSource.Cancel();
+                        _isDisconnected = true;
                     }
 
-                    _isDisconnected = true;
                     context.SendInboundStream(new PipelineFailureMessage(task.Exception));
                 },
                 cancellationTokenForThisMessage,

@@ -51,17 +51,17 @@ namespace Common.Connection.Tests
         }
 
         [Theory]
-        [InlineData("", true)]
-        [InlineData("127.0.0.2", false)]
-        public void ANameMismatchIsAcceptedOnlyForAnEndPointWithNoHost(string host, bool accepted)
+        [InlineData("")]
+        [InlineData("127.0.0.2")]
+        public void ACertificateIssuedForAnotherNameIsRefusedWithOrWithoutAHost(string host)
         {
             using var server = new StandInServer(IPAddress.Parse("127.0.0.2"), 0, false, StandInServer.LoadCertificate());
             server.Start();
             using var stream = new MobileSslStream(new ConnectionEndPoint(host, "127.0.0.2", server.Port), new SocketFactory(), 5, 5000, 5000);
 
-            var exception = Record.Exception(() => stream.AuthenticateAsClient());
+            var exception = Assert.ThrowsAny<Exception>(() => stream.AuthenticateAsClient());
 
-            Assert.Equal(accepted, exception == null);
+            Assert.NotNull(exception.FindInnerException<AuthenticationException>());
         }
 
         [Fact]

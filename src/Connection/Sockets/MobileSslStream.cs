@@ -91,8 +91,8 @@ namespace Common.Connection.Connection.Sockets
 			}
 			if (_connectionEndPoint.Host.HasChars() == false && sslPolicyErrors == SslPolicyErrors.RemoteCertificateNameMismatch)
 			{
-				_logger.Info($"CTXM-11767 Skip SSL certificate check for IP connection. We need to check thumbprint {certificate.GetCertHashString()} here.");
-				return true;
+				_logger.Info($"CTXM-11767 SSL certificate {certificate.GetCertHashString()} is not issued for the IP address of this connection.");
+				return false;
 			}
 			//check https://msdn.microsoft.com/en-us/library/ms145055(v=vs.110).aspx about SslPolicyErrors
 			_logger.Info($"SSL errors: {sslPolicyErrors}. See https://msdn.microsoft.com/en-us/library/ms145055(v=vs.110).aspx for details");
