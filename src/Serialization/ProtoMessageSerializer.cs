@@ -42,18 +42,18 @@ namespace Common.Connection.Serialization
             byte[] protoMessageWithoutPrefix = SerializeProtoMessageWithoutPrefix(protoMessage);
 
             // The payload type of the ProtoMessage wrapper comes first after the length prefix.
-            byte[] sequence2 = Base128Helper.GetVariantBytes((int)_protoMessagePayloadType.Value);
+            byte[] payloadTypePrefix = Base128Helper.GetVariantBytes((int)_protoMessagePayloadType.Value);
             // The length prefix covers the payload type bytes and the message, not itself.
-            byte[] sequence1 = Base128Helper.GetVariantBytes(protoMessageWithoutPrefix.Length + sequence2.Length);
+            byte[] lengthPrefix = Base128Helper.GetVariantBytes(protoMessageWithoutPrefix.Length + payloadTypePrefix.Length);
 
-            int bufferSize = sequence2.Length + sequence1.Length + protoMessageWithoutPrefix.Length;
+            int bufferSize = payloadTypePrefix.Length + lengthPrefix.Length + protoMessageWithoutPrefix.Length;
 
             // The rented buffer is handed to the caller, who owns returning it to the pool.
             IBuffer buffer = _bufferPoolService.Rent(bufferSize);
 
-            Array.Copy(sequence1, buffer.Bytes, sequence1.Length);
-            Array.Copy(sequence2, 0, buffer.Bytes, sequence1.Length, sequence2.Length);
-            Array.Copy(protoMessageWithoutPrefix, 0, buffer.Bytes, sequence2.Length + sequence1.Length, protoMessageWithoutPrefix.Length);
+            Array.Copy(lengthPrefix, buffer.Bytes, lengthPrefix.Length);
+            Array.Copy(payloadTypePrefix, 0, buffer.Bytes, lengthPrefix.Length, payloadTypePrefix.Length);
+            Array.Copy(protoMessageWithoutPrefix, 0, buffer.Bytes, payloadTypePrefix.Length + lengthPrefix.Length, protoMessageWithoutPrefix.Length);
 
             return buffer;
         }

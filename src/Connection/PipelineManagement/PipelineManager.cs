@@ -163,19 +163,19 @@ public class PipelineManager : IPipelineManager
     /// Asserts the main thread; the regular pipeline dispatches to it before the final handler, and
     /// the latency pipelines do not.
     /// </summary>
-    private void OnPipelineMessageReceived(ReceivedResponseOrEventPipelineMessage orEventPipelineMessage)
+    private void OnPipelineMessageReceived(ReceivedResponseOrEventPipelineMessage responseOrEventMessage)
     {
         ThreadAssert.IsMain();
 
         // Subscribers see every response first; the maintenance check runs afterwards.
-        PipelineMessageReceived.Raise(orEventPipelineMessage);
+        PipelineMessageReceived.Raise(responseOrEventMessage);
 
-        TryRaiseErrorResponseEvent(orEventPipelineMessage);
+        TryRaiseErrorResponseEvent(responseOrEventMessage);
     }
     
-    private void TryRaiseErrorResponseEvent(ReceivedResponseOrEventPipelineMessage orEventPipelineMessage)
+    private void TryRaiseErrorResponseEvent(ReceivedResponseOrEventPipelineMessage responseOrEventMessage)
     {
-        if (orEventPipelineMessage.ResponseOrEvent is IErrorResponse errorResponse)
+        if (responseOrEventMessage.ResponseOrEvent is IErrorResponse errorResponse)
         {
             _maintenanceErrorResponseEventSource.RaiseMaintenanceErrorResponseReceivedIfNeeded(errorResponse.ErrorCode);
         }

@@ -65,7 +65,7 @@ namespace Common.Connection.Connection.ServerRequests
 
         private event Action _success;
 
-        private void OnDisconnectedMessageReceived(DisconnectedMessage pipelineClosedMessage)
+        private void OnDisconnectedMessageReceived(DisconnectedMessage disconnectedMessage)
         {
             // A disconnect completes every request still waiting, with ConnectionError and no
             // response.
@@ -75,22 +75,22 @@ namespace Common.Connection.Connection.ServerRequests
         }
 
         private void OnFinalInboundStreamHandlerMessageReceived(
-            ReceivedResponseOrEventPipelineMessage orEventPipelineMessage)
+            ReceivedResponseOrEventPipelineMessage responseOrEventMessage)
         {
             // Every request sees every reply. Replies with another CmdId are ignored.
-            if (orEventPipelineMessage.CmdId == ClientMessageId)
+            if (responseOrEventMessage.CmdId == ClientMessageId)
             {
-                if (orEventPipelineMessage.ResponseOrEvent is IErrorResponse errorResponse)
+                if (responseOrEventMessage.ResponseOrEvent is IErrorResponse errorResponse)
                 {
                     Result = new OperationResultArgs(_protoErrorCodeTranslator.Translate(errorResponse.ErrorCode),
-                        orEventPipelineMessage.ResponseOrEvent);
+                        responseOrEventMessage.ResponseOrEvent);
 
                     // Error replies raise only Complete, never Success.
                     _complete.Raise(Result);
                 }
                 else
                 {
-                    Result = new OperationResultArgs(OperationResult.Ok, orEventPipelineMessage.ResponseOrEvent);
+                    Result = new OperationResultArgs(OperationResult.Ok, responseOrEventMessage.ResponseOrEvent);
                     _complete.Raise(Result);
                     // Complete is raised before Success.
                     _success.Raise();

@@ -27,7 +27,7 @@ namespace Common.Connection.Handlers.Inbound
     public IMessageSubscription<T> On<T>()
     {
       // The cast holds because the key typeof(T) only ever stores a subscription for T.
-      return (IMessageSubscription<T>)_serverResponsesMap.GetOrCreateItem(typeof(T),
+      return (IMessageSubscription<T>)_subscriptions.GetOrCreateItem(typeof(T),
                                                                           () =>
                                                                           {
                                                                             return new FinalInboundStreamMessageSubscription<T>(this);
@@ -35,6 +35,6 @@ namespace Common.Connection.Handlers.Inbound
     }
 
     public event Action<IInboundPipelineMessage> MessageReceived;
-    private readonly Dictionary<Type, object> _serverResponsesMap = new Dictionary<Type, object>();
+    private readonly Dictionary<Type, object> _subscriptions = new Dictionary<Type, object>();
   }
 }

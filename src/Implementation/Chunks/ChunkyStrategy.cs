@@ -78,22 +78,22 @@ namespace Common.Connection.Implementation.Chunks
             // Pages are expected newest first, so the last item's stamp must not be after the
             // first one's. The next request asks for data up to that last stamp. An empty page
             // throws here.
-            TStamp latestItem = _timestampAccessor.GetStamp(protoItems.Last());
+            TStamp earliestStamp = _timestampAccessor.GetStamp(protoItems.Last());
 
-            TStamp earliestItem = _timestampAccessor.GetStamp(protoItems.First());
+            TStamp latestStamp = _timestampAccessor.GetStamp(protoItems.First());
             _logger.Info("Received chunk of {0}: latest item: {1}, earliest item: {2}",
-                typeof(TChunk), earliestItem, latestItem);
+                typeof(TChunk), latestStamp, earliestStamp);
 
-            var isCorrect = _stampComparer.Compare(latestItem, earliestItem) <= 0;
+            var isCorrect = _stampComparer.Compare(earliestStamp, latestStamp) <= 0;
             if (!isCorrect)
             {
                 _logger.Warn("Invalid chunk of {0}: latest item: {1}, earliest item: {2}",
-                              typeof(TChunk), earliestItem, latestItem);
+                              typeof(TChunk), latestStamp, earliestStamp);
 
                 return false;
             }
 
-            NeedsToLoadTill.Raise(latestItem);
+            NeedsToLoadTill.Raise(earliestStamp);
             return true;
         }
 

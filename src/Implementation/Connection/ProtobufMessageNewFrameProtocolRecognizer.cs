@@ -7,8 +7,8 @@ using Core.Framework.Extension.Base128;
 namespace Common.Connection.Implementation.Connection
 {
     /// <summary>
-    /// A frame is a varint header length, then that many bytes. Those bytes start with a varint
-    /// data length.
+    /// A frame is a varint length, then that many bytes. Those bytes start with a varint
+    /// payload type.
     /// </summary>
     internal class ProtobufMessageNewFrameProtocolRecognizer : IIncomingMessageRecognizer
     {
@@ -20,33 +20,33 @@ namespace Common.Connection.Implementation.Connection
             stream.Seek(start, SeekOrigin.Begin);
             // An incomplete varint means more bytes are needed, so the method returns false
             // without throwing.
-            if (!stream.TryReadVarInt(out int calculatedHeaderLength))
+            if (!stream.TryReadVarInt(out int bodyLength))
             {
                 return false;
             }
 
-            if (calculatedHeaderLength < 0)
+            if (bodyLength < 0)
             {
-                throw new InvalidDataException($"Invalid message length: {calculatedHeaderLength}");
+                throw new InvalidDataException($"Invalid message length: {bodyLength}");
             }
            
-            int currentHeaderLength = (int)(stream.Position - start);
+            int lengthPrefixSize = (int)(stream.Position - start);
 
-            // The data length varint must be fully present before the frame is accepted, though
+            // The payload type varint must be fully present before the frame is accepted, though
             // its value is not used.
-            if (!stream.TryReadVarInt(out int calculatedDataLength))
+            if (!stream.TryReadVarInt(out int payloadType))
             {
                 return false;
             }
 
-            if (calculatedHeaderLength > available - currentHeaderLength)
+            if (bodyLength > available - lengthPrefixSize)
             {
                 return false;
             }
 
-            // The full frame is the header varint plus the counted bytes. For example, a 1-byte
+            // The full frame is the length varint plus the counted bytes. For example, a 1-byte
             // varint of 10 gives a frame of 11 bytes.
-            messageLength = currentHeaderLength + calculatedHeaderLength;
+            messageLength = lengthPrefixSize + bodyLength;
             return true;
         }
     }
