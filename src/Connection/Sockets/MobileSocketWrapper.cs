@@ -38,7 +38,7 @@ namespace Common.Connection.Connection.Sockets
 
 		public void DisableIpv6Only()
 		{
-			_socket.SetSocketOption(System.Net.Sockets.SocketOptionLevel.IPv6, System.Net.Sockets.SocketOptionName.IPv6Only, 0);
+			_socket.SetSocketOption(SocketOptionLevel.IPv6, SocketOptionName.IPv6Only, 0);
 		}
 
 		private void HandleConnectWithTimeoutResult(Task connectTask, SocketLogger logger)

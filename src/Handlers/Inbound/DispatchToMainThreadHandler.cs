@@ -23,8 +23,7 @@ namespace Common.Connection.Handlers.Inbound
     {
       lock(_responses)
       {
-        var contextResponse = new DispatcherHandlerContext(context, message);
-        _responses.Add(contextResponse);
+        _responses.Add(new DispatcherHandlerContext(context, message));
         // At most one dispatch is pending at a time. Later messages join the batch already
         // scheduled.
         if(_wasScheduled)
@@ -59,11 +58,7 @@ namespace Common.Connection.Handlers.Inbound
         return;
 
       foreach(var context in responses)
-      {
-        var pipelineHandlerContext = context.PipelineHandlerContext;
-        var pipelineMessage = context.PipelineMessage;
-        pipelineHandlerContext.SendInboundStream(pipelineMessage);
-      }
+        context.PipelineHandlerContext.SendInboundStream(context.PipelineMessage);
     }
 
     private readonly List<DispatcherHandlerContext> _responses = new List<DispatcherHandlerContext>();

@@ -14,8 +14,7 @@ namespace Common.Connection.Handlers.Outbound
       if(host.Contains(":"))
         host = "[" + host + "]";
       var stringBuilder = new StringBuilder();
-      // This path duplicates RelativeUrl; change both together.
-      stringBuilder.Append("GET /connections HTTP/1.1\r\n");
+      stringBuilder.Append("GET /" + RelativeUrl + " HTTP/1.1\r\n");
       stringBuilder.Append("Accept: application/json\r\n");
       stringBuilder.Append("Connection: close\r\n");
       stringBuilder.AppendFormat("Host: {0}:{1}\r\n", host, port);

@@ -27,8 +27,7 @@ namespace Common.Connection.Handlers.Outbound
     {
       // The serialized bytes replace the envelope downstream. The envelope itself is not
       // forwarded.
-      var buffered = new SendBytesMessage(_protoMessageSerializer.SerializeProtoMessageNew(message.ProtoMessage));
-      context.SendOutboundStream(buffered);
+      context.SendOutboundStream(new SendBytesMessage(_protoMessageSerializer.SerializeProtoMessageNew(message.ProtoMessage)));
     }
 
     private readonly IProtoMessageSerializer _protoMessageSerializer;

@@ -37,12 +37,9 @@ namespace Common.Connection.Implementation.Log
                 _tabPrefix.Append("\t");
             }
 
-            var protoType = protoObject.GetType();
-            string typeName = protoType.Name;
-
             // Writes the header: a new line, the type name, then the opening brace.
             AppendNewLine();
-            AppendString(typeName);
+            AppendString(protoObject.GetType().Name);
             AppendNewLine();
             AppendString("{");
         }

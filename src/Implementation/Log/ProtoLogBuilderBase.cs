@@ -3,7 +3,10 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 
+using Common.Connection.Log;
+
 using Core.Connection.Protobuf.Common;
+using Core.Container.Attributes;
 
 using Core.Framework.Extension.Application.Configuration;
 using Core.Framework.Extension.Time;
@@ -284,11 +287,11 @@ namespace Common.Connection.Implementation.Log
                 return $"{value.Substring(0, maxLoggedLength)}... [TotalLength = {length}]";
             }
 
-            var modulo = maxLoggedLength / 2;
+            var halfLength = maxLoggedLength / 2;
             var isEven = maxLoggedLength % 2 == 0;
 
-            return checked(value.Substring(0, modulo + (isEven ? 0 : 1)) +
-                             "..." + $"{value.Substring(length - modulo, modulo)} [TotalLength = {length}]");
+            return value.Substring(0, halfLength + (isEven ? 0 : 1)) +
+                   "..." + $"{value.Substring(length - halfLength, halfLength)} [TotalLength = {length}]";
         }
 
         /// <summary>
@@ -352,8 +355,8 @@ namespace Common.Connection.Implementation.Log
         }
     }
 
-    [Core.Container.Attributes.ExportAttribute(typeof(Common.Connection.Log.IProtoObjectLogger), typeof(Common.Connection.Log.IProtoLogBuilderSettingsService))]
-    public class ProtoObjectLogger : Common.Connection.Log.IProtoObjectLogger, Common.Connection.Log.IProtoLogBuilderSettingsService
+    [Export(typeof(IProtoObjectLogger), typeof(IProtoLogBuilderSettingsService))]
+    public class ProtoObjectLogger : IProtoObjectLogger, IProtoLogBuilderSettingsService
     {
         private readonly IShowDevelopmentFeatures _showDevelopmentFeatures;
         private readonly IVerboseLoggingProvider _verboseLoggingProvider;
